@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace TKProf_Analyzer
+{
+    public partial class App : Application
+    {
+    }
+}
