@@ -58,7 +58,7 @@ namespace TKProf_Analyzer.Tests
         }
 
         [Fact]
-        public void Selected_statement_has_its_text_statistics_user_plan_and_block()
+        public void Selected_statement_has_its_text_statistics_user_and_block()
         {
             TKProf_Block block = Select(Read(true, "total"), "7h35uxf5uhmm1");
 
