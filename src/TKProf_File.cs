@@ -26,7 +26,7 @@ namespace TKProf_Analyzer
         bool BlocksStarted = false;
 
         public DataTable Statements = null;
-        public DataTable Summary = null;
+        public DataTable Summary = new Statistics().GetTable();
 
 
         public TKProf_File()
@@ -163,8 +163,8 @@ namespace TKProf_Analyzer
                             if (inputLine.StartsWith(_strLastStatisticLine))
                             {
                                 Current_TKProf_Block.FinalizeSummary();
-                                // Only the recursive overall totals reach Summary; it stays null
-                                // if the file has no such section, and ComputeSummary then fails.
+                                // Only the recursive overall totals reach Summary; it stays empty
+                                // if the file has no such section.
                                 Summary = Current_TKProf_Block.SummaryTable;
                                 _BlockStatus = BlockStatus.OUTSIDE_BLOCK;
                             }

@@ -1,4 +1,5 @@
 using System.Data;
+using System.IO;
 using System.Linq;
 using Xunit;
 
@@ -38,6 +39,16 @@ namespace TKProf_Analyzer.Tests
                 tkprof.Summary.Columns.Cast<DataColumn>().Select(c => c.ColumnName));
             Assert.Equal(new[] { "Parse", "Execute", "Fetch", "total" }, tkprof.Summary.Rows.Cast<DataRow>().Select(r => r["call"]));
             Assert.Equal(new object[] { "total", 9, 0.01m, 0.04m, 1, 9, 0, 3 }, tkprof.Summary.Rows[3].ItemArray.Take(8));
+
+            // A report without the recursive totals section still lists its statements, with an empty summary.
+            string cut = Path.GetTempFileName();
+            File.WriteAllLines(cut, File.ReadLines(Report).TakeWhile(l => !l.StartsWith("OVERALL TOTALS FOR ALL RECURSIVE")));
+            TKProf_File noRecursive = new TKProf_File();
+            noRecursive.ReadFile(cut, true);
+            noRecursive.ComputeSummary();
+            Assert.Equal(2, noRecursive.ListTKProf_Blocks.Count);
+            Assert.Empty(noRecursive.Summary.Rows);
+            File.Delete(cut);
         }
 
         [Fact]
