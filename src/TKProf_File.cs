@@ -42,8 +42,7 @@ namespace TKProf_Analyzer
             BlocksStarted = false;
             bool LastBlockEndReached = false;
 
-            _streamTKProf = new StreamReader(filePath);
-
+            using (_streamTKProf = new StreamReader(filePath))
             while ((inputLine = _streamTKProf.ReadLine()) != null)
             {
                 // Wait until first block starts
@@ -193,7 +192,6 @@ namespace TKProf_Analyzer
                 }                
             }
 
-            _streamTKProf.Close();
             _streamTKProf = null;
         }
 
