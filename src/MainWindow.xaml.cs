@@ -274,22 +274,29 @@ namespace TKProf_Analyzer
 
         private void ReloadFile()
         {
-            // A reload needs a previously chosen file, so toggling Ignore SYS before the first
-            // Read File does nothing.
-            if ((dlg != null) && (dlg.FileName != null) && (dlg.FileName != string.Empty))
+            try
             {
-                // The selection is dropped before the grids are cleared so that selection events
-                // raised by clearing do not look up blocks from the old file.
-                _drSelected = null;
-                _SelectedBlock = null;
-                ClearUI();
+                // A reload needs a previously chosen file, so toggling Ignore SYS before the first
+                // Read File does nothing.
+                if ((dlg != null) && (dlg.FileName != null) && (dlg.FileName != string.Empty))
+                {
+                    // The selection is dropped before the grids are cleared so that selection events
+                    // raised by clearing do not look up blocks from the old file.
+                    _drSelected = null;
+                    _SelectedBlock = null;
+                    ClearUI();
 
-                _tkprof = new TKProf_File();
-                // The SYS filter is applied while parsing, so changing it forces a full reread of
-                // the file rather than a filter pass over loaded data.
-                _tkprof.ReadFile(dlg.FileName, CheckIgnoreSYS());
+                    _tkprof = new TKProf_File();
+                    // The SYS filter is applied while parsing, so changing it forces a full reread of
+                    // the file rather than a filter pass over loaded data.
+                    _tkprof.ReadFile(dlg.FileName, CheckIgnoreSYS());
 
-                FilterResults();
+                    FilterResults();
+                }
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show("Error: " + ex.Message);
             }
         }
 
